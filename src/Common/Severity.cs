@@ -1,0 +1,9 @@
+namespace Zensaro.Core.Common
+{
+    public enum Severity
+    {
+        Info,
+        Warning,
+        Error
+    }
+}
