@@ -308,7 +308,7 @@ namespace Zensaro.Core.Logging.Base
         private void LogMyExceptionInUniqueLogFile(Exception Ex)
         {
             FileInfo fi = new FileInfo(_logFilePath);
-            string myLogDefault = fi.FullName.Substring(0, fi.FullName.IndexOf(fi.Extension)) + "." + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss_fff") + ".Log";
+            string myLogDefault = fi.FullName.Substring(0, fi.FullName.Length - fi.Extension.Length) + "." + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss_fff") + ".Log";
             string myExcecutableName;
             while (Ex != null)
             {  //this function does NOT throw exceptions! 
