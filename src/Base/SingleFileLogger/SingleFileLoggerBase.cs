@@ -238,13 +238,13 @@ namespace Zensaro.Core.Logging.Base
 
         private void MyWrite(string message, int RecursionCounter)
         {
-            Mutex FileLogTestMutex = null;
+            Mutex FileLogMutex = null;
             bool lockTaken = false;
 
             try
             {
-                FileLogTestMutex = new Mutex(false, _mutexName);
-                lockTaken = FileLogTestMutex.WaitOne(_waitTime);
+                FileLogMutex = new Mutex(false, _mutexName);
+                lockTaken = FileLogMutex.WaitOne(_waitTime);
 
                 if (lockTaken)
                 {
@@ -283,16 +283,16 @@ namespace Zensaro.Core.Logging.Base
             }
             finally
             {
-                if (FileLogTestMutex != null)
+                if (FileLogMutex != null)
                 {
                     if (lockTaken)
                     {
-                        FileLogTestMutex.ReleaseMutex();
+                        FileLogMutex.ReleaseMutex();
                     }
                 }
-                if (FileLogTestMutex != null)   //according to msdn the best practice is to close the mutex
+                if (FileLogMutex != null)   //according to msdn the best practice is to close the mutex
                 {
-                    FileLogTestMutex.Close();
+                    FileLogMutex.Close();
                 }
             }
         }   //end of function
